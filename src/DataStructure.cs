@@ -1,5 +1,4 @@
-using IPC;
-using IPC.PacketWrapper;
+using ClientIPC.PacketWrapper;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
