@@ -887,6 +887,7 @@ namespace ClientIPC
                     }
                 }
                 System.Console.WriteLine(string.Format("收到注册返回消息:ClientId = {0}, ListCount = {1}", messageData.ClientId, messageData.HotkeyInfoList.Count));
+                isRegisterSuccess = true;
             }
             catch (Exception e)
             {
