@@ -5,7 +5,6 @@ namespace ClientIPC.PacketWrapper
     /// </summary>
     public class PacketMessage
     {
-        public PacketHead Head;
         /// <summary>
         /// The body, without the head.
         /// </summary>
@@ -18,7 +17,6 @@ namespace ClientIPC.PacketWrapper
 
         public PacketMessage(PacketHead head, byte[] body)
         {
-            Head = head;
             MsgContent = body;
             RawData = new byte[PacketHead.HEAD_SIZE + body.Length];
             head.ToBytes().CopyTo(RawData, 0);
