@@ -87,9 +87,8 @@ namespace ClientIPC
         //发送Heartbeat request时间，时间差如果超过5秒没得到response，则再次发送，累计如果发送5次没有返回则提示失败
         private System.Timers.Timer heartbeatResponseTimer;
         /// <summary>
-        /// Each counter goes up on every timeout and is set back to 0 only when it passes the
-        /// limit. A response stops the timer but leaves the count as it is, so a later round of
-        /// resends starts from the old count.
+        /// Each counter goes up on every timeout and is set back to 0 when it passes the limit or
+        /// when a response stops the timer, so every request gets the full number of resends.
         /// </summary>
         private int heartbeatResponseTimerCount = 0;
         //发送Register request时间，时间差如果超过5秒没得到response，则再次发送，累计如果发送5次没返回则提示失败
@@ -101,6 +100,10 @@ namespace ClientIPC
         //发送UnRegister request时间，时间差如果超过5秒没得到response，则再次发送，累计如果发送5次没返回则提示失败
         private System.Timers.Timer unregisterResponseTimer;
         private int unregisterResponseTimerCount = 0;
+        /// <summary>
+        /// The entries of the last unregister request, which its resends carry.
+        /// </summary>
+        private List<HotkeyRequestInfo> unregisterRequestList = new List<HotkeyRequestInfo>();
 
         /// <summary>
         /// 构造函数
@@ -191,7 +194,10 @@ namespace ClientIPC
             }
             // A resend carries the whole current table, not just the entries in the request that
             // got no answer.
-            SendHotkeySettingRequest(ActionType.CLIENT_REGISTER_REQUEST, hotkeyInfoDictionary.Values.ToList<HotkeyRequestInfo>());
+            lock (hotkeyInfoDictionaryLocker)
+            {
+                SendHotkeySettingRequest(ActionType.CLIENT_REGISTER_REQUEST, hotkeyInfoDictionary.Values.ToList<HotkeyRequestInfo>());
+            }
         }
         /// <summary>
         /// regUpdateResponseTimer定时器到时间
@@ -207,7 +213,10 @@ namespace ClientIPC
                 return;
             }
             // This resend sends every entry, even if the request that timed out carried only one.
-            SendHotkeySettingRequest(ActionType.CLIENT_REG_UPDATE_REQUEST, hotkeyInfoDictionary.Values.ToList<HotkeyRequestInfo>());
+            lock (hotkeyInfoDictionaryLocker)
+            {
+                SendHotkeySettingRequest(ActionType.CLIENT_REG_UPDATE_REQUEST, hotkeyInfoDictionary.Values.ToList<HotkeyRequestInfo>());
+            }
         }
         /// <summary>
         /// unregisterResponseTimer定时器到时间
@@ -222,9 +231,9 @@ namespace ClientIPC
                 unregisterResponseTimerCount = 0;
                 return;
             }
-            // UnRegisterHotkey has already removed the entries it sent, so this resend carries
-            // only what is still in the table. If the table is empty, the resend holds no entries.
-            SendHotkeySettingRequest(ActionType.CLIENT_UNREGISTER_REQUEST, hotkeyInfoDictionary.Values.ToList<HotkeyRequestInfo>());
+            // UnRegisterHotkey has already removed the entries it sent from the table, so this
+            // resend carries the entries of the last unregister request, not the table.
+            SendHotkeySettingRequest(ActionType.CLIENT_UNREGISTER_REQUEST, unregisterRequestList);
         }
         /// <summary>
         /// heartbeatResponseTimer定时器到时间
@@ -383,10 +392,12 @@ namespace ClientIPC
                 {
                     lock (hotkeyInfoDictionaryLocker)
                     {
+                        // The copy is made before the old list is cleared, as keyList may be that
+                        // same list. A new list replaces the old one, so the caller's keyList is
+                        // not kept by reference.
+                        List<int> newKeyList = new List<int>(keyList);
                         hotkeyInfoDictionary[functionId].KeyList.Clear();
-                        // A new list replaces the old one, so the caller's keyList is not kept by
-                        // reference.
-                        hotkeyInfoDictionary[functionId].KeyList = new List<int>(keyList);
+                        hotkeyInfoDictionary[functionId].KeyList = newKeyList;
                         hotkeyInfoDictionary[functionId].ColdTime = codeTime;
                         hotkeyInfoDictionary[functionId].TimeStamp = IPCUtils.GetTimeStampMs();
                     }
@@ -435,8 +446,10 @@ namespace ClientIPC
                     {
                         lock (hotkeyInfoDictionaryLocker)
                         {
+                            // hotkeyInfo may be the entry itself, so its keys are copied first.
+                            List<int> newKeyList = new List<int>(hotkeyInfo.KeyList);
                             hotkeyInfoDictionary[hotkeyInfo.FunctionId].KeyList.Clear();
-                            hotkeyInfoDictionary[hotkeyInfo.FunctionId].KeyList = new List<int>(hotkeyInfo.KeyList);
+                            hotkeyInfoDictionary[hotkeyInfo.FunctionId].KeyList = newKeyList;
                             hotkeyInfoDictionary[hotkeyInfo.FunctionId].ColdTime = hotkeyInfo.ColdTime;
                             hotkeyInfoDictionary[hotkeyInfo.FunctionId].TimeStamp = hotkeyInfo.TimeStamp;
                         }
@@ -544,6 +557,7 @@ namespace ClientIPC
                         regUpdateResponseTimer.Start();
                         break;
                     case ActionType.CLIENT_UNREGISTER_REQUEST:
+                        unregisterRequestList = list;
                         unregisterResponseTimer.Start();
                         break;
                     default:
@@ -774,6 +788,7 @@ namespace ClientIPC
                         SetText("接收Tcp数据失败");
                     }
                     System.Console.WriteLine("接收Tcp数据失败:" + e.Message);
+                    DisConnect();
                 }
                 else
                 {
@@ -838,14 +853,17 @@ namespace ClientIPC
                     // Each response stops its timer before it is processed, so a handler that
                     // throws still counts as answered.
                     registerResponseTimer.Stop();
+                    registerResponseTimerCount = 0;
                     ProcessRegisterResponse(messageObject);
                     break;
                 case ActionType.SERVER_REG_UPDATE_RESPONSE:
                     regUpdateResponseTimer.Stop();
+                    regUpdateResponseTimerCount = 0;
                     ProcessRegUpdateResponse(messageObject);
                     break;
                 case ActionType.SERVER_UNREGISTER_RESPONSE:
                     unregisterResponseTimer.Stop();
+                    unregisterResponseTimerCount = 0;
                     ProcessUnRegisterResponse(messageObject);
                     break;
                 case ActionType.SERVER_ON_HOTKEY_PRESSED_NOTIFY:
@@ -854,6 +872,7 @@ namespace ClientIPC
                     break;
                 case ActionType.SERVER_HEARTBEAT_RESPONSE:
                     heartbeatResponseTimer.Stop();
+                    heartbeatResponseTimerCount = 0;
                     ProcessHeartbeatResponse(messageObject);
                     break;
                 default:

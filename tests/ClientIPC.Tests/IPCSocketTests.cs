@@ -112,6 +112,16 @@ namespace ClientIPC.Tests
             Assert.Equal(0, service.PressKeys("162 65"));
             Assert.Equal(0, service.PressKeys("13"));
             Assert.Equal(1, service.PressKeys("71 18"));
+
+            // The caller changes the keys of the info object, or of the key list, it registered.
+            HotkeyRequestInfo info = Info(3, 20);
+            Assert.True(socket.RegisterHotkey(new List<HotkeyRequestInfo> { info }));
+            info.KeyList.Add(21);
+            Assert.True(socket.UpdateHotkey(new List<HotkeyRequestInfo> { info }));
+            Assert.True(WaitFor(() => HeldKeys() == "1:1=17+70 1:2=18+71 1:3=20+21"));
+            info.KeyList.Add(22);
+            Assert.True(socket.UpdateHotkey(3, info.KeyList, 0));
+            Assert.True(WaitFor(() => HeldKeys() == "1:1=17+70 1:2=18+71 1:3=20+21+22"));
             socket.DisConnect();
         }
 
@@ -207,24 +217,35 @@ namespace ClientIPC.Tests
             NetworkStream stream = listener.AcceptTcpClient().GetStream();
             PacketParser parser = new PacketParser();
             List<long> registerTimes = new List<long>();
+            List<string> unregistered = new List<string>();
             Stopwatch stopwatch = Stopwatch.StartNew();
 
-            socket.RegisterHotkey(new List<HotkeyRequestInfo> { IPCSocketTests.Info(1, 13) });
+            socket.RegisterHotkey(new List<HotkeyRequestInfo> { IPCSocketTests.Info(1, 13), IPCSocketTests.Info(2, 27) });
+            socket.UnRegisterHotkey(1);
             byte[] buffer = new byte[1024];
             stream.ReadTimeout = 10000;
-            while (registerTimes.Count < 2)
+            while (registerTimes.Count < 2 || unregistered.Count < 2)
             {
                 parser.PushData(buffer, stream.Read(buffer, 0, buffer.Length));
                 PacketMessage packet;
                 while ((packet = parser.TryParseMessage()) != null)
                 {
                     JObject message = JObject.Parse(Encoding.ASCII.GetString(packet.MsgContent));
-                    Assert.Equal((int)ActionType.CLIENT_REGISTER_REQUEST, (int)message["Action"]);
-                    registerTimes.Add(stopwatch.ElapsedMilliseconds);
+                    if ((int)message["Action"] == (int)ActionType.CLIENT_REGISTER_REQUEST)
+                    {
+                        registerTimes.Add(stopwatch.ElapsedMilliseconds);
+                    }
+                    else
+                    {
+                        Assert.Equal((int)ActionType.CLIENT_UNREGISTER_REQUEST, (int)message["Action"]);
+                        unregistered.Add(string.Join(",", message["HotKeyInfoList"].Select(h => (int)h["FunctionId"])));
+                    }
                 }
             }
 
             Assert.InRange(registerTimes[1] - registerTimes[0], 4500, 8000);
+            // The unregister resend asks again for function 1 alone; function 2 stays registered.
+            Assert.Equal(new[] { "1", "1" }, unregistered);
             socket.DisConnect();
             listener.Stop();
         }
