@@ -694,7 +694,6 @@ namespace ClientIPC
                     System.Console.WriteLine("没有收到数据哦。");
                 }
                 string receiveString = Encoding.UTF8.GetString(buffer, 0, buffer.Length);
-                string[] splitString = receiveString.Split(new char[] { ',' });
                 // A datagram of length 0 gives an empty string, so it is logged but not shown.
                 if (!string.IsNullOrEmpty(receiveString))
                 {
@@ -823,7 +822,6 @@ namespace ClientIPC
                     return false;
                 }
 
-                string messageType = messageObject["MessageType"].ToString();
                 string action = messageObject["Action"].ToString();
                 int actionInt = -1;
                 // If Action is not an integer, TryParse leaves 0, and the message is dispatched as
